@@ -21,10 +21,6 @@ namespace EmailAgentNetConfig
         private DataGridView m_dgvProperties = new DataGridView();
         private TextBox m_txtName = new TextBox();
         private TextBox m_txtPath = new TextBox();
-        private Button m_btnSave = new Button();
-        private Button m_btnAdd = new Button();
-        private Button m_btnRename = new Button();
-        private Button m_btnDelete = new Button();
         private Label m_lblStatus = new Label();
 
         public MainForm(string strService)
@@ -55,10 +51,10 @@ namespace EmailAgentNetConfig
             m_txtPath.Name = "txtPath";
             m_txtPath.SetBounds(60, 382, 488, 24);
 
-            AddButton(m_btnSave, "btnSave", "Save", 12, OnSave);
-            AddButton(m_btnAdd, "btnAdd", "Add", 104, OnAdd);
-            AddButton(m_btnRename, "btnRename", "Rename", 196, OnRename);
-            AddButton(m_btnDelete, "btnDelete", "Delete", 288, OnDelete);
+            AddButton("btnSave", "Save", 12, OnSave);
+            AddButton("btnAdd", "Add", 104, OnAdd);
+            AddButton("btnRename", "Rename", 196, OnRename);
+            AddButton("btnDelete", "Delete", 288, OnDelete);
 
             m_lblStatus.Name = "lblStatus";
             m_lblStatus.ForeColor = Color.DarkRed;
@@ -76,8 +72,9 @@ namespace EmailAgentNetConfig
             Controls.Add(objLabel);
         }
 
-        private void AddButton(Button objButton, string strName, string strText, int nLeft, EventHandler objClick)
+        private void AddButton(string strName, string strText, int nLeft, EventHandler objClick)
         {
+            Button objButton = new Button();
             objButton.Name = strName;
             objButton.Text = strText;
             objButton.SetBounds(nLeft, 416, 84, 26);
