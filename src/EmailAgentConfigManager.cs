@@ -258,6 +258,7 @@ namespace EmailAgentNetConfig
                 return false;
             }
             string strPath = (string)objReg.GetValue("ImagePath");
+            objReg.Close();
             if (strPath == null || strPath.Length == 0)
             {
                 m_strStatus = "The value ImagePath is not found under HKLM\\" + strKey;
